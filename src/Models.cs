@@ -29,3 +29,6 @@ public sealed record Referral(string Code, string Link, int Joined, int Active, 
 public sealed record StyleExample(string Original, string Edited, double CreatedAt);
 
 public sealed record Privacy(string? Email, double CreatedAt, int Corrections, int Snippets, int DictationLogs, int UsageDays);
+
+/// <summary>The tone a cleanup writes in; Api.Cleanup sends it lower-cased.</summary>
+public enum Tone { Neutral, Casual, Formal }

@@ -110,7 +110,7 @@ namespace Oblerio
                 // Up to 50 events go per call; the rest wait for later flushes.
                 var batch = queue.Take(50).ToList();
                 if (batch.Count == 0) return;
-                await Api.SendTelemetry(new("windows", Version, batch));
+                await Api.SendTelemetry(new { platform = "windows", version = Version, events = batch });
                 // The file is read again under the lock because Add may have appended while the
                 // send was running, so only the sent events are skipped.
                 lock (FileLock) Save(Load().Skip(batch.Count).ToList());

@@ -22,7 +22,7 @@ public sealed class ApiException(HttpStatusCode status, string? code)
 
 public static class Api
 {
-    public const string BaseUrl = "https://api.dictation.example";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("OBLERIO_API_URL") ?? "https://api.dictation.example";
 
     /// <summary>
     /// The client-wide timeout is disabled so each call sets its own limit through a cancellation

@@ -18,7 +18,7 @@ namespace Oblerio
     public static class SignIn
     {
         private const string AppleClientId = "YOUR_APPLE_CLIENT_ID";
-        private const string AppleRedirect = "https://api.voiceapp.example/v1/auth/apple/web";
+        private static readonly string AppleRedirect = Api.BaseUrl + "/v1/auth/apple/web";
 
         /// <summary>Resolves with the signed-in account when the user finishes.</summary>
         public static async Task<Account> Run(SignInProvider provider, CancellationToken cancel)
@@ -74,7 +74,7 @@ namespace Oblerio
         private static string StartUrl(SignInProvider provider, string state)
         {
             if (provider == SignInProvider.Google)
-                return "https://api.voiceapp.example/v1/auth/google/start?state=" + Uri.EscapeDataString(state);
+                return Api.BaseUrl + "/v1/auth/google/start?state=" + Uri.EscapeDataString(state);
             var query = new Dictionary<string, string>
             {
                 ["client_id"] = AppleClientId,

@@ -60,20 +60,22 @@ namespace Oblerio
             // holds what is on screen.
             trigger.TextChanged += (_, _) => Edit(s => s with { Trigger = trigger.Text });
             expansion.TextChanged += (_, _) => Edit(s => s with { Expansion = expansion.Text });
-            // The list is fetched once the window is shown, and any fetch failure only appears in
-            // the status line.
+            // The list is fetched once the window is shown; a fetch failure appears in the status
+            // line and keeps Save off, since saving the local set would replace the account's.
             Loaded += async (_, _) => await Load();
         }
 
         private async Task Load()
         {
             status.Text = "Loading…";
+            save.IsEnabled = false;
             try
             {
                 items.Clear();
                 // Clearing before the fetch means a failed load leaves the list empty rather than
                 // stale.
                 items.AddRange(await Api.Snippets());
+                save.IsEnabled = true;
                 Refresh();
                 status.Text = items.Count == 0 ? "No snippets yet. Click Add to make one." : "";
             }
@@ -119,12 +121,16 @@ namespace Oblerio
             status.Text = "Saving…";
             try
             {
-                var saved = await Api.SaveSnippets(items);
-                items.Clear();
+                var sent = items.ToList();
+                var saved = await Api.SaveSnippets(sent);
                 // The server's copy replaces the local one, so the list shows exactly what the
-                // account now holds.
-                items.AddRange(saved);
-                Refresh();
+                // account now holds; edits made while the request ran stay for the next save.
+                if (items.SequenceEqual(sent))
+                {
+                    items.Clear();
+                    items.AddRange(saved);
+                    Refresh();
+                }
                 status.Text = "Saved. Say \"" + (items.FirstOrDefault()?.Trigger ?? "my address") + "\" while dictating to use it.";
             }
             catch (Exception e)

@@ -30,6 +30,10 @@ namespace Oblerio
         /// Details are cut to 8000 characters, and a recorded crash file is cut the same way.
         /// </summary>
         private const int MaxDetail = 8000;
+        /// <summary>
+        /// Events that Add dropped from the front since Flush read the queue.
+        /// </summary>
+        private static int trimmed;
 
         private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
@@ -106,14 +110,15 @@ namespace Oblerio
             if (!await Gate.WaitAsync(0)) return; // one shipper at a time
             try
             {
-                var queue = Load();
+                List<TelemetryEvent> queue;
+                lock (FileLock) { trimmed = 0; queue = Load(); }
                 // Up to 50 events go per call; the rest wait for later flushes.
                 var batch = queue.Take(50).ToList();
                 if (batch.Count == 0) return;
                 await Api.SendTelemetry(new { platform = "windows", version = Version, events = batch });
                 // The file is read again under the lock because Add may have appended while the
-                // send was running, so only the sent events are skipped.
-                lock (FileLock) Save(Load().Skip(batch.Count).ToList());
+                // send was running, so only the sent events it did not already trim are skipped.
+                lock (FileLock) Save(Load().Skip(Math.Max(0, batch.Count - trimmed)).ToList());
             }
             catch
             {
@@ -133,6 +138,7 @@ namespace Oblerio
                 {
                     var queue = Load(); queue.Add(e);
                     Save(queue.TakeLast(MaxQueued).ToList()); // when the sink is down forever, the newest is what matters
+                    trimmed += Math.Max(0, queue.Count - MaxQueued);
                 }
                 catch
                 {

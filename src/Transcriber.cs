@@ -58,16 +58,17 @@ namespace Oblerio
         {
             // Under 4000 samples is returned as empty text without loading any model.
             if (samples.Length < 4000) return "";
-            // The factory is built again only when the model changes, so repeated calls reuse the
-            // loaded model.
+            // The factory is built again only when the model changes or failed to load, so repeated
+            // calls reuse the loaded model.
             if (factory == null || loadedModel != model)
             {
                 factory?.Dispose();
+                loadedModel = null;
                 factory = WhisperFactory.FromPath(ModelPath(model));
-                loadedModel = model;
             }
             // Dictated names and terms go in as the prompt, which whisper biases toward.
             var builder = factory.CreateBuilder().WithLanguage("en");
+            loadedModel = model;
             // Only the first 100 entries are used, joined with commas, as in "Kubernetes, Aoife".
             if (dictionary.Count > 0) builder = builder.WithPrompt(string.Join(", ", dictionary.Take(100)));
             await using var processor = builder.Build();

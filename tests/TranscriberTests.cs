@@ -28,6 +28,13 @@ public sealed class TranscriberTests
         Assert.True(Transcriber.IsDownloaded("test"));
         var tone = Enumerable.Range(0, 32000).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 16000)).ToArray();
         Assert.NotEmpty(await transcriber.Transcribe(tone, "test", ["Kubernetes", "Aoife"]));
+
+        // A model that fails to load leaves the previous one usable, and loads once its file is there.
+        await Assert.ThrowsAnyAsync<Exception>(() => transcriber.Transcribe(tone, "later", []));
+        Assert.NotEmpty(await transcriber.Transcribe(tone, "test", []));
+        await Assert.ThrowsAnyAsync<Exception>(() => transcriber.Transcribe(tone, "later", []));
+        WriteZeroModel(Path.Combine(AppSettings.Folder, "models", "ggml-later.bin"));
+        Assert.NotEmpty(await transcriber.Transcribe(tone, "later", []));
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for Oblerio's backend, which cannot be had here: an in-memory ASP.NET Core minimal API
-// with only the endpoints that Api (src/MacApp.cs) calls. Sign-in, the language model and billing
+// with only the endpoints that Api (src/Api.cs) calls. Sign-in, the language model and billing
 // are plain stand-ins: any sign-in makes a new account, cleanup and command follow a few rules, and
 // no payment is ever taken, so every account stays on the free plan.
 using System.Text.Json;

@@ -80,11 +80,11 @@ namespace Oblerio
                 // The file is deleted right after reading, so a crash that repeats while it is
                 // being queued is not queued twice.
                 var raw = File.ReadAllText(CrashPath); File.Delete(CrashPath);
-                var stack = raw.IndexOf('\n');
+                var newline = raw.IndexOf('\n');
                 // With no newline, or a newline at the very start, the event is named "Crash" and
                 // the whole text becomes the detail.
-                var type = stack > 0 ? raw.Substring(0, stack) : "Crash";
-                var nameAndStack = stack > 0 ? raw[(stack + 1)..] : raw;
+                var type = newline > 0 ? raw.Substring(0, newline) : "Crash";
+                var nameAndStack = newline > 0 ? raw[(newline + 1)..] : raw;
                 Add(new TelemetryEvent("crash", type.Length > 120 ? type[..120] : type, null, null, Truncate(nameAndStack)));
             }
             catch

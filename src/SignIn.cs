@@ -97,9 +97,8 @@ namespace Oblerio
             // Only the request line is read, as in "GET /auth?state=…&token=… HTTP/1.1"; anything
             // shorter or on another path gives null.
             if (parts == null || parts.Length < 2 || !parts[1].StartsWith("/auth?", StringComparison.Ordinal)) return null;
-            var path = parts[1];
             // Skipping six characters drops "/auth?", so only the query string is parsed.
-            return HttpUtility.ParseQueryString(path[6..]);
+            return HttpUtility.ParseQueryString(parts[1][6..]);
         }
 
         private static async Task Respond(TcpClient client, bool success)
